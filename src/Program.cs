@@ -61,7 +61,7 @@ namespace ChangeDNS
                     // next two are the servers to set.
                     if (DNSQuery(args[0]))
                     {
-                        Console.WriteLine("The DNS query to " + args[1] + " succeeded.");
+                        Console.WriteLine("The DNS query to " + args[0] + " succeeded.");
                     }
                     else
                     {
@@ -75,7 +75,7 @@ namespace ChangeDNS
                         {
                             SetDNS(originalDNS);
                         }
-                        Console.WriteLine("The DNS query to " + args[1] + " failed!");
+                        Console.WriteLine("The DNS query to " + args[0] + " failed!");
                         return (int)ExitCode.Error;
                     }
 
