@@ -142,7 +142,12 @@ namespace ChangeDNS
                     // Order of the array is the search order: the first address is the preferred
                     // server.
                     newDNS["DNSServerSearchOrder"] = Dns;
-                    managementObject.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);                        
+                    var result = managementObject.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                    // 0 and 1 (reboot needed) mean success; any other return value means nothing was set.
+                    if ((uint)result["ReturnValue"] > 1)
+                    {
+                        throw new Exception("SetDNSServerSearchOrder returned " + result["ReturnValue"]);
+                    }
                 }
             }
 
@@ -220,7 +225,11 @@ namespace ChangeDNS
                     // A null search order tells WMI to clear static servers so DHCP-supplied DNS
                     // is used again.
                     newDNS["DNSServerSearchOrder"] = null;
-                    managementObject.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                    var result = managementObject.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                    if ((uint)result["ReturnValue"] > 1)
+                    {
+                        throw new Exception("SetDNSServerSearchOrder returned " + result["ReturnValue"]);
+                    }
                 }
             }
 

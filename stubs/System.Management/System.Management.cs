@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
 
@@ -37,9 +38,15 @@ namespace System.Management
             }
             // A null search order clears the static servers, leaving DNS to DHCP.
             string[] order = (string[])inParameters["DNSServerSearchOrder"];
+            var result = new ManagementBaseObject();
+            // As WMI does, an entry that is not an IP address changes nothing and returns 70 (invalid IP address).
+            if (order != null && !order.All(server => IPAddress.TryParse(server, out IPAddress address)))
+            {
+                result["ReturnValue"] = 70u;
+                return result;
+            }
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + this["SettingID"],
                 "NameServer", order == null ? "" : string.Join(",", order));
-            var result = new ManagementBaseObject();
             result["ReturnValue"] = 0u;
             return result;
         }

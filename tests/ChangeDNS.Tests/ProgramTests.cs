@@ -87,6 +87,16 @@ namespace ChangeDNS.Tests
         }
 
         [Fact]
+        public void SetFailsWhenTheAdapterRejectsTheServers()
+        {
+            int exitCode;
+            Run(out exitCode, "127.0.0.1");
+            Assert.Equal(new[] { "An exception has occured: SetDNSServerSearchOrder returned 70" }, Run(out exitCode, "not-an-address"));
+            Assert.Equal(1, exitCode);
+            Assert.Equal("127.0.0.1", NameServer);
+        }
+
+        [Fact]
         public void AutoClearsTheStaticServers()
         {
             int exitCode;
