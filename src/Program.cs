@@ -101,7 +101,7 @@ namespace ChangeDNS
             {
                 IPAddress[] addresses = Dns.GetHostAddresses(hostNameOrAddress);
                 // An empty result and any resolver exception both count as failure.
-                return addresses.Length == 0 ? false : true;
+                return addresses.Length > 0;
             }
             catch
             {
