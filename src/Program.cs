@@ -115,7 +115,7 @@ namespace ChangeDNS
             // several such adapters only that one is changed.
             return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(a => a.OperationalStatus == OperationalStatus.Up && //To only get the active network interface card
             (a.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 || a.NetworkInterfaceType == NetworkInterfaceType.Ethernet) && //Usually wifi or Ethernet interface card
-            a.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily.ToString() == "InterNetwork")); //Only return adapter with a valid gateway
+            a.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork)); //Only return adapter with a valid gateway
 
 
         }
