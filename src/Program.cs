@@ -119,7 +119,7 @@ namespace ChangeDNS
 
 
         }
-        public static void SetDNS(string[] Dns) 
+        public static void SetDNS(string[] dnsServers) 
         {
 
             NetworkInterface nic = GetActiveEthernetOrWifiNetworkInterface();
@@ -141,7 +141,7 @@ namespace ChangeDNS
                 {
                     // Order of the array is the search order: the first address is the preferred
                     // server.
-                    newDNS["DNSServerSearchOrder"] = Dns;
+                    newDNS["DNSServerSearchOrder"] = dnsServers;
                     var result = managementObject.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
                     // 0 and 1 (reboot needed) mean success; any other return value means nothing was set.
                     if ((uint)result["ReturnValue"] > 1)
