@@ -40,7 +40,7 @@ namespace System.Management
             string[] order = (string[])inParameters["DNSServerSearchOrder"];
             var result = new ManagementBaseObject();
             // As WMI does, an entry that is not an IP address changes nothing and returns 70 (invalid IP address).
-            if (order != null && !order.All(server => IPAddress.TryParse(server, out IPAddress address)))
+            if (order != null && !order.All(server => IPAddress.TryParse(server, out _)))
             {
                 result["ReturnValue"] = 70u;
                 return result;
